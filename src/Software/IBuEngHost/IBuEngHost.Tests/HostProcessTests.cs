@@ -37,8 +37,9 @@ namespace IBuEngHost
         {
             string log = Path.Combine(folder, "IBuEngHost.log");
             WaitUntil(() => File.Exists(log) && File.ReadAllText(log).Contains(text));
-            Assert.Contains(text, File.ReadAllText(log));
-            return File.ReadAllText(log);
+            string contents = File.ReadAllText(log);
+            Assert.Contains(text, contents);
+            return contents;
         }
 
         [Fact]
